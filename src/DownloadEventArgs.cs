@@ -1,0 +1,19 @@
+namespace UpdateLib {
+    public class DownloadEventArgs : UpdateFilesEventArgs {
+        private bool download;
+
+        public DownloadEventArgs(UpdateFileEntry[] files, bool download)
+            : base(files) {
+            this.download = download;
+        }
+
+        public bool Download {
+            get {
+                return download;
+            }
+            set {
+                download = value;
+            }
+        }
+    }
+}
