@@ -1,4 +1,6 @@
 namespace UpdateLib {
+    public delegate void DownloadEventHandler(object sender, DownloadEventArgs e);
+
     public class DownloadEventArgs : UpdateFilesEventArgs {
         private bool download;
 

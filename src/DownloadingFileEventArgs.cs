@@ -1,6 +1,8 @@
 using System;
 
 namespace UpdateLib {
+    public delegate void DownloadingFileEventHandler(object sender, DownloadingFileEventArgs e);
+
     public class DownloadingFileEventArgs : EventArgs {
         private readonly UpdateFileEntry entry;
         private readonly int progress;

@@ -1,6 +1,8 @@
 using System;
 
 namespace UpdateLib {
+    public delegate void ExceptionEventHandler(object sender, ExceptionEventArgs e);
+
     public class ExceptionEventArgs : EventArgs {
         private readonly Exception exception;
 

@@ -252,7 +252,7 @@ namespace UpdateLib {
         }
 
         public void Save(string filename) {
-            DataDoc.Save(UpdatePathFileName);
+            DataDoc.Save(filename);
         }
 
         public void Save() {
@@ -263,14 +263,26 @@ namespace UpdateLib {
             if (updaterFilePath == null || filename == null || version == null)
                 throw new ArgumentNullException();
 
-            return false;
+            UpdateFileList List = new UpdateFileList(Path.GetDirectoryName(updaterFilePath), Path.GetFileName(updaterFilePath));
+            UpdateFileEntry Entry = List.FindEntry(filename);
+            if (Entry == null)
+                return false;
+            Entry.Version = version;
+            List.Save(updaterFilePath);
+            return true;
         }
 
         public static bool RemoveFile(string updaterFilePath, string filename) {
             if (updaterFilePath == null || filename == null)
                 throw new ArgumentNullException();
 
-            return false;
+            UpdateFileList List = new UpdateFileList(Path.GetDirectoryName(updaterFilePath), Path.GetFileName(updaterFilePath));
+            UpdateFileEntry Entry = List.FindEntry(filename);
+            if (Entry == null)
+                return false;
+            List.Remove(Entry);
+            List.Save(updaterFilePath);
+            return true;
         }
 
         #region IEnumerable<UpdateFileEntry> Members

@@ -1,6 +1,8 @@
 using System;
 
 namespace UpdateLib {
+    public delegate void FilesCheckedEventHandler(object sender, UpdateFilesEventArgs e);
+
     public class UpdateFilesEventArgs : EventArgs {
         private readonly UpdateFileEntry[] files;
 

@@ -112,7 +112,7 @@ namespace UpdateLib
         public event Delegate_FLog_ColorLog Event_ColorLog;
         protected virtual void OnLog(FileLog_Levels LL, string TT)
         {
-            if (LL < LogLevel)
+            if (LL <= LogLevel)
             {
                 Color Col = ColorOK;
                 switch (LL)
@@ -281,7 +281,7 @@ namespace UpdateLib
 
         protected void UpdaterThreadBody()
         {
-            var Client = new HttpClient() { BaseAddress = new Uri(SourceLocation) };
+            var Client = new HttpClient(new HttpClientHandler() { Proxy = WebProxy }) { BaseAddress = new Uri(SourceLocation) };
 
             Thread.Sleep(_StartInterval);
 

@@ -1,0 +1,9 @@
+namespace UpdateLib {
+    public enum DownloadingFileState {
+        Start,
+        Progress,
+        Done,
+        Error,
+        InvalidHash
+    }
+}

@@ -1,0 +1,9 @@
+namespace UpdateLib {
+    public enum UpdateCheckResult {
+        EntryVersionHigher,
+        EntryVersionLower,
+        VersionEqual,
+        ReadError,
+        MissingVersionInfo
+    }
+}
