@@ -4,9 +4,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
-
-using UpdateLib;
 
 namespace UpdateLib.Tests {
     /// <summary>
@@ -16,7 +13,6 @@ namespace UpdateLib.Tests {
         readonly HttpListener listener = new HttpListener();
         public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
         public readonly string Url;
-        public int Requests;
 
         public FileServer() {
             Url = "http://127.0.0.1:" + TestFiles.FreePort() + "/";
@@ -51,7 +47,6 @@ namespace UpdateLib.Tests {
             catch {
                 return;
             }
-            Interlocked.Increment(ref Requests);
             if (Files.TryGetValue(context.Request.Url.AbsolutePath.TrimStart('/'), out byte[] data))
                 context.Response.OutputStream.Write(data, 0, data.Length);
             else
