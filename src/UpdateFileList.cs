@@ -106,7 +106,7 @@ namespace UpdateLib {
                         Entry.FileName = FilePath;
                         Entry.Version = FileVersion.Length == 0 ? new Version("0.0.0.0") : new Version(node.GetAttribute("FileVersion").ToString());
                         Entry.MD5hash = FileMD5;
-                        Entry.Size = Convert.ToUInt32(FileSize);
+                        Entry.Size = Convert.ToInt64(FileSize);
                         Entry.DateTime = DateTime.MinValue;
                         Entry.UpdateImmediately = UpdateImmediately;
                         Entry.VersionEmbedded = FileVersion.Length > 0;
@@ -157,7 +157,7 @@ namespace UpdateLib {
                     FileVersion = "0.0.0.0";
             }
             else
-                return UpdateCheckResult.MissingVersionInfo;
+                FileVersion = "0.0.0.0";
 
             try {
                 loadedFileVersion = new Version(FileVersion);
@@ -231,7 +231,7 @@ namespace UpdateLib {
         public XmlDocument DataDoc {
             get {
                 XmlDocument Doc = new XmlDocument();
-                Doc.CreateXmlDeclaration("1.0", "utf-8", "yes");
+                Doc.AppendChild(Doc.CreateXmlDeclaration("1.0", "utf-8", "yes"));
                 Doc.AppendChild(Doc.CreateElement("FileListDetails"));
 
                 foreach (UpdateFileEntry Entry in ListFileEntry) {

@@ -330,36 +330,46 @@ namespace UpdateLib
                     }
 
                     String LocalFile = Path.Combine(LocalDir, UpdaterFile);
-                    if (UpdaterDirExists)
-                    {
-                        StreamWriter sw = new StreamWriter(LocalFile);
-                        sw.Write(DataStr);
-                        sw.Close();
-                    }
-
                     UpdateFileEntry[] FilesToBeUpdated = new UpdateFileEntry[0];
 
-                    if (!StopChecker)
+                    try
                     {
-                        UpdateFileList UFL = new UpdateFileList(BaseDirectory, LocalFile);
-
-                        OnLog(FileLog_Levels.LL_INFORM, string.Format("[Updater] BeforeFilesCheck Count={0}\n", UFL.Count));
-
-                        OnBeforeFilesCheck(UFL.ToArray());
-                        foreach (var f in UFL.ToArray())
+                        if (UpdaterDirExists)
                         {
-                            OnLog(FileLog_Levels.LL_INFORM, String.Format("[Updater] {0}\n", f));
+                            using (StreamWriter sw = new StreamWriter(LocalFile))
+                                sw.Write(DataStr);
                         }
 
-                        FilesToBeUpdated = UFL.CheckFiles();
-
-                        OnLog(FileLog_Levels.LL_INFORM, string.Format("[Updater] AfterFilesCheck Count={0}\n", FilesToBeUpdated.Length));
-
-                        OnAfterFilesCheck(FilesToBeUpdated);
-                        foreach (var f in FilesToBeUpdated)
+                        if (!StopChecker)
                         {
-                            OnLog(FileLog_Levels.LL_INFORM, String.Format("[Updater] {0}\n", f));
+                            UpdateFileList UFL = new UpdateFileList(BaseDirectory, Path.Combine(UpdaterDir, UpdaterFile));
+
+                            OnLog(FileLog_Levels.LL_INFORM, string.Format("[Updater] BeforeFilesCheck Count={0}\n", UFL.Count));
+
+                            OnBeforeFilesCheck(UFL.ToArray());
+                            foreach (var f in UFL.ToArray())
+                            {
+                                OnLog(FileLog_Levels.LL_INFORM, String.Format("[Updater] {0}\n", f));
+                            }
+
+                            FilesToBeUpdated = UFL.CheckFiles();
+
+                            OnLog(FileLog_Levels.LL_INFORM, string.Format("[Updater] AfterFilesCheck Count={0}\n", FilesToBeUpdated.Length));
+
+                            OnAfterFilesCheck(FilesToBeUpdated);
+                            foreach (var f in FilesToBeUpdated)
+                            {
+                                OnLog(FileLog_Levels.LL_INFORM, String.Format("[Updater] {0}\n", f));
+                            }
                         }
+                    }
+                    catch (ThreadAbortException) { throw; }
+                    catch (Exception ex)
+                    {
+                        OnLog(FileLog_Levels.LL_ERROR, "[Updater] UpdateFileList Ex=" + ex.Message + "\n");
+                        OnException(ex);
+                        Wait(new TimeSpan(0, 1, 0));
+                        continue;
                     }
 
                     if (!StopChecker && OnBeforeDownload(FilesToBeUpdated))
@@ -400,8 +410,8 @@ namespace UpdateLib
         {
             if (!StopChecker)
             {
-                waitHandle.Reset();
                 waitHandle.WaitOne(span);
+                waitHandle.Reset();
             }
         }
 
@@ -442,15 +452,23 @@ namespace UpdateLib
 
             string FileHash = string.Empty;
 
-            if (File.Exists(PathToFiles))
+            try
             {
-                FileHash = MD5.ComputeFromFile(PathToFiles);
-                if (FileHash.Equals(Entry.MD5hash))
+                if (File.Exists(PathToFiles))
                 {
-                    if (!StopChecker)
-                        OnDownloadingFile(Entry, DownloadingFileState.Done);
-                    return true;
+                    FileHash = MD5.ComputeFromFile(PathToFiles);
+                    if (FileHash.Equals(Entry.MD5hash, StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        if (!StopChecker)
+                            OnDownloadingFile(Entry, DownloadingFileState.Done);
+                        return true;
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                OnDownloadingFile(Entry, ex);
+                return false;
             }
 
             try
@@ -478,7 +496,7 @@ namespace UpdateLib
                     FileHash = MD5.Compute(downloadedFileStream);
                 }
 
-                if (!FileHash.Equals(Entry.MD5hash))
+                if (!FileHash.Equals(Entry.MD5hash, StringComparison.InvariantCultureIgnoreCase))
                 {
                     if (!StopChecker)
                         OnDownloadingFile(Entry, DownloadingFileState.InvalidHash);
@@ -562,6 +580,7 @@ namespace UpdateLib
                 }
                 checkerThread = null;
             }
+            waitHandle.Close();
         }
 
         #endregion

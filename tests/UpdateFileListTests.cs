@@ -26,13 +26,15 @@ namespace UpdateLib.Tests {
             string md5 = TestFiles.Md5(assembly);
             foreach (string name in new[] { "same.dll", "newer.dll", "older.dll", "changed.dll" })
                 File.Copy(assembly, Path.Combine(dir, name));
+            string plain = TestFiles.Md5(Path.Combine(dir, TestFiles.Write(dir, "plain.txt", "text")));
+            TestFiles.Write(dir, "edited.txt", "text");
             WriteList(Entry("missing.txt", "1.0.0.0", md5), Entry("same.dll", own, md5.ToUpperInvariant()), Entry("newer.dll", "99.0.0.0", md5),
-                Entry("older.dll", "0.0.0.1", "0"), Entry("changed.dll", own, "0"));
+                Entry("older.dll", "0.0.0.1", "0"), Entry("changed.dll", own, "0"), Entry("plain.txt", "", plain), Entry("edited.txt", "", "0"));
 
             UpdateFileList list = new UpdateFileList(dir, "updater.xml");
 
-            Assert.Equal(5, list.Count);
-            Assert.Equal(new[] { "changed.dll", "missing.txt", "newer.dll" }, list.CheckFiles().Select(e => e.FileName).OrderBy(n => n));
+            Assert.Equal(7, list.Count);
+            Assert.Equal(new[] { "changed.dll", "edited.txt", "missing.txt", "newer.dll" }, list.CheckFiles().Select(e => e.FileName).OrderBy(n => n));
         }
 
         [Fact]

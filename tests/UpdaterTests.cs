@@ -5,8 +5,10 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml;
 
 using MiscLib.FileLogs;
 using Xunit;
@@ -55,6 +57,8 @@ namespace UpdateLib.Tests {
         public void CycleDownloadsEveryListedFileIntoTheUpdaterFolder() {
             using (FileServer server = FileServer.Publish("a.txt", "first file", "sub/b.txt", "second file"))
             using (Updater updater = NewUpdater(server.Url)) {
+                server.Files["updater.xml"] = Encoding.UTF8.GetBytes(Regex.Replace(Encoding.UTF8.GetString(server.Files["updater.xml"]),
+                    "(?<=FileMD5=\")[0-9a-f]+", m => m.Value.ToUpperInvariant()));
                 RunCycle(updater);
             }
             Assert.True(success);
@@ -88,6 +92,18 @@ namespace UpdateLib.Tests {
         }
 
         [Fact]
+        public void LockedLocalCopyIsAnErrorOfThatFile() {
+            string local = InUpdaterDir(TestFiles.Write(Path.Combine(baseDir, Updater.UpdaterDir), "a.txt", "old"));
+            using (FileServer server = FileServer.Publish("a.txt", "new"))
+            using (Updater updater = NewUpdater(server.Url))
+            using (new FileStream(local, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) {
+                RunCycle(updater);
+            }
+            Assert.False(success);
+            Assert.Equal(new[] { "a.txt Start", "a.txt Error" }, states);
+        }
+
+        [Fact]
         public void FilePathLeadingOutsideTheUpdaterFolderIsAnError() {
             using (FileServer server = new FileServer())
             using (Updater updater = NewUpdater(server.Url)) {
@@ -106,6 +122,17 @@ namespace UpdateLib.Tests {
                 RunCycle(updater);
             }
             Assert.NotNull(raised);
+            Assert.StartsWith("Red [Updater] UpdateFileList Ex=", Assert.Single(log));
+        }
+
+        [Fact]
+        public void MalformedListRaisesException() {
+            using (FileServer server = new FileServer())
+            using (Updater updater = NewUpdater(server.Url)) {
+                server.Files["updater.xml"] = Encoding.ASCII.GetBytes("<FileListDetails>");
+                RunCycle(updater);
+            }
+            Assert.IsType<XmlException>(raised);
             Assert.StartsWith("Red [Updater] UpdateFileList Ex=", Assert.Single(log));
         }
 
