@@ -80,23 +80,20 @@ namespace UpdateLib {
                 Doc.Load(Path.Combine(_UpdateDirectory, _UpdateFileName));
 
                 foreach (XmlElement node in Doc.GetElementsByTagName("File")) {
-                    String FilePath = node.GetAttribute("FilePath").ToString();
-                    String FullPathFile = String.Format("{0}\\{1}", Path.GetDirectoryName(UpdatePathFileName), FilePath);
-                    String FileSize = node.GetAttribute("FileSize").ToString();
-                    String FileMD5 = node.GetAttribute("FileMD5").ToString();
-                    String FileVersion = node.GetAttribute("FileVersion").ToString();
+                    String FilePath = node.GetAttribute("FilePath");
+                    String FileSize = node.GetAttribute("FileSize");
+                    String FileMD5 = node.GetAttribute("FileMD5");
+                    String FileVersion = node.GetAttribute("FileVersion");
                     if(!Boolean.TryParse(node.GetAttribute("FileRun"), out bool FileRun)) {
                         FileRun = false;
                     }
 
                     String FileGuid = "";
                     try {
-                        FileGuid = node.GetAttribute("FileGuid").ToString();
+                        FileGuid = node.GetAttribute("FileGuid");
                     }
                     catch (Exception) {
                     }
-
-                    Boolean UpdateImmediately = false;
 
                     UpdateFileEntry Entry = new UpdateFileEntry();
 
@@ -104,11 +101,11 @@ namespace UpdateLib {
 
                     try {
                         Entry.FileName = FilePath;
-                        Entry.Version = FileVersion.Length == 0 ? new Version("0.0.0.0") : new Version(node.GetAttribute("FileVersion").ToString());
+                        Entry.Version = FileVersion.Length == 0 ? new Version("0.0.0.0") : new Version(FileVersion);
                         Entry.MD5hash = FileMD5;
                         Entry.Size = Convert.ToInt64(FileSize);
                         Entry.DateTime = DateTime.MinValue;
-                        Entry.UpdateImmediately = UpdateImmediately;
+                        Entry.UpdateImmediately = false;
                         Entry.VersionEmbedded = FileVersion.Length > 0;
                         Entry.FileRun = FileRun;
                         Entry.Guid = FileGuid;
@@ -243,7 +240,7 @@ namespace UpdateLib {
                     if (Entry.FileRun)
                         ChildNode.SetAttribute("FileRun", Entry.FileRun.ToString());
                     if (!string.IsNullOrEmpty(Entry.Guid))
-                        ChildNode.SetAttribute("FileGuid", Entry.Guid.ToString());
+                        ChildNode.SetAttribute("FileGuid", Entry.Guid);
 
                     Doc.DocumentElement.AppendChild(ChildNode);
                 }
@@ -256,7 +253,7 @@ namespace UpdateLib {
         }
 
         public void Save() {
-            Save(Path.Combine(UpdateDirectory, "updater.xml"));
+            Save(Path.Combine(UpdateDirectory, Updater.UpdaterFile));
         }
 
         public static bool UpdateFileVersion(string updaterFilePath, string filename, Version version) {
