@@ -7,7 +7,6 @@ using System.Threading;
 
 using MiscLib.FileLogs;
 using MiscLib.Encryption;
-using System.Windows.Forms;
 using MiscLib.Misc;
 
 namespace UpdateLib
@@ -110,24 +109,24 @@ namespace UpdateLib
         /// Occurs when a new message is created
         /// </summary>
         public event Delegate_FLog_ColorLog Event_ColorLog;
-        protected virtual void OnLog(FileLog_Levels LL, string TT)
+        protected virtual void OnLog(FileLog_Levels Level, string Text)
         {
-            if (LL <= LogLevel)
+            if (Level <= LogLevel)
             {
                 Color Col = ColorOK;
-                switch (LL)
+                switch (Level)
                 {
                     case FileLog_Levels.LL_ERROR:
                         Col = ColorERR;
                         break;
                 }
                 if (Event_ColorLog != null)
-                    Event_ColorLog(Col, TT);
+                    Event_ColorLog(Col, Text);
             }
         }
 
         /// <summary>
-        /// Occurs when a exception criated inside updater
+        /// Occurs when an exception is created inside the updater
         /// </summary>
         public event ExceptionEventHandler Exception;
         protected virtual void OnException(Exception exception) {
@@ -289,7 +288,7 @@ namespace UpdateLib
             {
                 while (!StopChecker)
                 {
-                    OnLog(FileLog_Levels.LL_INFORM, "[Updater] BefforeUpdateFileList from " + _SourceLocation + "updater.xml to " + BaseDirectory + "\n");
+                    OnLog(FileLog_Levels.LL_INFORM, "[Updater] BefforeUpdateFileList from " + _SourceLocation + UpdaterFile + " to " + BaseDirectory + "\n");
                     OnBeforeUpdateFileList();
 
                     String DataStr;
